@@ -31,11 +31,11 @@ internal sealed class Engine : IDisposable {
         var psi = new ProcessStartInfo(Runtime.Python) {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            StandardInputEncoding = utf8, StandardOutputEncoding = utf8, StandardErrorEncoding = utf8,
+            StandardOutputEncoding = utf8, StandardErrorEncoding = utf8,
             WorkingDirectory = Runtime.Work
         };
         // UTF-8 mode plus PYTHONIOENCODING keeps the child's pipes in the same encoding as the
-        // BOM-less UTF-8 readers and writers set here.
+        // BOM-less UTF-8 readers set here and the runtime's BOM-less UTF-8 stdin writer.
         psi.ArgumentList.Add("-X"); psi.ArgumentList.Add("utf8");
         psi.ArgumentList.Add("-c"); psi.ArgumentList.Add($"from {Module}.server import serve; serve()");
         psi.Environment["PYTHONIOENCODING"] = "utf-8";
