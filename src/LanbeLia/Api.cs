@@ -76,6 +76,10 @@ internal sealed class Api
             {
                 case "engine":
                     return await _engine.CallAsync(body);
+                case "licence":
+                    return (await Licence.Handle(body))?.ToJsonString() ?? "null";
+                case "ocr":
+                    return await Ocr(body);
                 case "settings":
                     return Settings(body);
                 case "start":
@@ -91,6 +95,21 @@ internal sealed class Api
         catch (Exception e)
         {
             return Engine.Fail(e.Message);
+        }
+    }
+
+    /// <summary>The OCR languages with their names, or the lines read from an image.</summary>
+    private static async Task<string> Ocr(JsonObject body)
+    {
+        switch (Op(body))
+        {
+            case "languages":
+                return JsonSerializer.Serialize(WinOcr.Languages().Select(t => new { tag = t, name = WinOcr.Name(t) }), Json);
+            case "read":
+                IReadOnlyList<string> tags = body["tags"]?.Deserialize<List<string>>() ?? WinOcr.Languages();
+                return JsonSerializer.Serialize(await WinOcr.ReadAsync(body["path"]!.GetValue<string>(), tags), Json);
+            default:
+                throw new ArgumentException("Unknown OCR op: " + Op(body));
         }
     }
 

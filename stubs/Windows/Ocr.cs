@@ -26,7 +26,9 @@ public sealed class OcrEngine
     {
         string three = CultureInfo.GetCultureInfo(language.LanguageTag).ThreeLetterISOLanguageName;
         string? code = Codes().FirstOrDefault(c => c == three);
-        return code == null ? null : new OcrEngine(code);
+        // The Windows engines read Latin letters beside their own script, so another language's
+        // engine reads with tesseract's English model as well.
+        return code == null ? null : new OcrEngine(code == "eng" ? code : code + "+eng");
     }
 
     /// <summary>Reads the bitmap's words, with pixel boxes, grouped into lines.</summary>
