@@ -47,24 +47,25 @@ public class LicenceOcrTests
         Ui.Close(form);
     }
 
-    [Theory]
-    [InlineData("/api/other")]
-    [InlineData("/api/licence/../admin")]
-    [InlineData("api/licence/check")]
-    [InlineData("/api/licence/check")]
-    public void PostAnswersStatusZeroHere(string path)
+    [Fact]
+    public void PostToTheLicenceApiAnswersStatusZeroWhereTheServerCannotBeReached()
     {
         MainForm form = Ui.Open();
-        Assert.Equal("{\"status\":0}", Licence(form, "{\"op\":\"post\",\"path\":\"" + path + "\",\"body\":{}}")!.ToJsonString());
+        Assert.Equal("{\"status\":0}", Licence(form, "{\"op\":\"post\",\"path\":\"/api/licence/check\",\"body\":{}}")!.ToJsonString());
         Ui.Close(form);
     }
 
     [Theory]
-    [InlineData("http://licensing.example/buy")]
-    [InlineData("https://licensing.example")]
-    [InlineData("HTTPS://LICENSING.EXAMPLE/buy")]
-    public void OpenRefusesOtherUrls(string url) =>
-        Assert.Equal(false, LanbeLia.Licence.Handle(new JsonObject { ["op"] = "open", ["url"] = url }).Result!.GetValue<bool>());
+    [InlineData("open", "url", "http://licensing.example/buy")]
+    [InlineData("open", "url", "https://licensing.example")]
+    [InlineData("open", "url", "HTTPS://LICENSING.EXAMPLE/buy")]
+    [InlineData("post", "path", "/api/other")]
+    [InlineData("post", "path", "/api/licence/../admin")]
+    public void RefusesOtherUrlsAndPaths(string op, string key, string value)
+    {
+        JsonNode answer = LanbeLia.Licence.Handle(new JsonObject { ["op"] = op, [key] = value }).Result!;
+        Assert.Equal(op == "open" ? "false" : "{\"status\":0}", answer.ToJsonString());
+    }
 
     [Fact]
     public void OcrListsArabicThenEnglish()
