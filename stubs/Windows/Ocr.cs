@@ -19,13 +19,13 @@ public sealed class OcrEngine
 
     /// <summary>Tesseract's languages as BCP-47 tags ("osd" and codes without a culture dropped).</summary>
     public static IReadOnlyList<Language> AvailableRecognizerLanguages =>
-        Codes().Select(Tag).Where(t => t != null).Select(t => new Language(t!)).ToList();
+        Codes.Value.Select(Tag).Where(t => t != null).Select(t => new Language(t!)).ToList();
 
     /// <summary>An engine for the language; null where tesseract lacks it.</summary>
     public static OcrEngine? TryCreateFromLanguage(Language language)
     {
         string three = CultureInfo.GetCultureInfo(language.LanguageTag).ThreeLetterISOLanguageName;
-        string? code = Codes().FirstOrDefault(c => c == three);
+        string? code = Codes.Value.FirstOrDefault(c => c == three);
         // The Windows engines read Latin letters beside their own script, so another language's
         // engine reads with tesseract's English model as well.
         return code == null ? null : new OcrEngine(code == "eng" ? code : code + "+eng");
@@ -40,25 +40,15 @@ public sealed class OcrEngine
         {
             try
             {
-                var lines = new List<OcrLine>();
-                string? key = null;
-                foreach (string row in Tesseract(png, "stdout", "-l", _code, "tsv").Skip(1))
-                {
-                    // level page block paragraph line word left top width height confidence text
-                    string[] f = row.Split('\t');
-                    if (f.Length < 12 || f[0] != "5" || f[11].Trim().Length == 0)
-                    {
-                        continue;
-                    }
-                    string lineKey = string.Join(".", f, 1, 4);
-                    if (lineKey != key)
-                    {
-                        lines.Add(new OcrLine(new List<OcrWord>()));
-                        key = lineKey;
-                    }
-                    ((List<OcrWord>)lines[lines.Count - 1].Words).Add(new OcrWord(f[11],
-                        new Rect(double.Parse(f[6]), double.Parse(f[7]), double.Parse(f[8]), double.Parse(f[9]))));
-                }
+                // level page block paragraph line word left top width height confidence text; the
+                // words of a line share page, block, paragraph and line.
+                var lines = Tesseract(png, "stdout", "-l", _code, "tsv").Skip(1)
+                    .Select(row => row.Split('\t'))
+                    .Where(f => f.Length >= 12 && f[0] == "5" && f[11].Trim().Length > 0)
+                    .GroupBy(f => string.Join(".", f, 1, 4))
+                    .Select(line => new OcrLine(line.Select(f => new OcrWord(f[11],
+                        new Rect(double.Parse(f[6]), double.Parse(f[7]), double.Parse(f[8]), double.Parse(f[9])))).ToList()))
+                    .ToList();
                 return new OcrResult(lines);
             }
             finally
@@ -68,7 +58,8 @@ public sealed class OcrEngine
         });
     }
 
-    private static IEnumerable<string> Codes() => Tesseract("--list-langs").Skip(1).Where(c => c != "osd");
+    /// <summary>Tesseract's installed language codes, asked once.</summary>
+    private static readonly Lazy<List<string>> Codes = new(() => Tesseract("--list-langs").Skip(1).Where(c => c != "osd").ToList());
 
     private static string? Tag(string code) =>
         CultureInfo.GetCultures(CultureTypes.NeutralCultures).FirstOrDefault(c => c.ThreeLetterISOLanguageName == code)?.Name;

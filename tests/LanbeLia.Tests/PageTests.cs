@@ -73,10 +73,8 @@ public class PageTests
     [Fact]
     public void SettingsAreSavedAndLoadedAcrossARestartLeavingTheWindowSize()
     {
+        Ui.SaveSize(1000, 700);
         MainForm form = Ui.Open();
-        form.ClientSize = new Size(1000, 700);
-        Ui.Close(form);
-        form = Ui.Open();
         string value = "{\"author\":\"Ada\",\"style\":{\"font\":\"Amiri\"},\"recent\":[\"/a.pdf\"]}";
         Assert.Equal(true, Ui.Call(form, "settings", "{\"op\":\"save\",\"value\":" + value + "}")!.GetValue<bool>());
         Ui.Close(form);

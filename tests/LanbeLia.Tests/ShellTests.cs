@@ -6,18 +6,10 @@ namespace LanbeLia.Tests;
 /// <summary>The window: start, close, files served, the runtime folder, links and a missing WebView2.</summary>
 public class ShellTests
 {
-    private static void SaveSize(int width, int height)
-    {
-        AppSettings settings = Program.Settings.Load();
-        settings.Width = width;
-        settings.Height = height;
-        Program.Settings.Save(settings);
-    }
-
     [Fact]
     public void StartShowsThePageAtTheDefaultSize()
     {
-        SaveSize(0, 0);
+        Ui.SaveSize(0, 0);
         MainForm form = Ui.Open();
         Assert.Equal("LanbeLia Editor", form.Text);
         Assert.Equal(new Size(1320, 860), form.ClientSize);
@@ -45,11 +37,11 @@ public class ShellTests
     [Fact]
     public void SavedSizesUnder800By560AreIgnored()
     {
-        SaveSize(799, 700);
+        Ui.SaveSize(799, 700);
         MainForm form = Ui.Open();
         Assert.Equal(new Size(1320, 700), form.ClientSize);
         Ui.Close(form);
-        SaveSize(900, 559);
+        Ui.SaveSize(900, 559);
         form = Ui.Open();
         Assert.Equal(new Size(900, 860), form.ClientSize);
         Ui.Close(form);

@@ -15,7 +15,7 @@ namespace LanbeLia.Tests;
 /// </summary>
 internal static class Ui
 {
-    public static readonly string Home = Path.Combine(Path.GetTempPath(), "lanbelia-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "lanbelia-tests-" + Process.GetCurrentProcess().Id);
 
     /// <summary>The file that the test's own default browser writes the links it opens to.</summary>
     public static readonly string Opened = Path.Combine(Home, "opened.txt");
@@ -62,6 +62,15 @@ internal static class Ui
     {
         Assert.True(Until(() => task.IsCompleted, 60), "timed out");
         return task.Result;
+    }
+
+    /// <summary>Saves a window size, as a closed window does.</summary>
+    public static void SaveSize(int width, int height)
+    {
+        AppSettings settings = Program.Settings.Load();
+        settings.Width = width;
+        settings.Height = height;
+        Program.Settings.Save(settings);
     }
 
     /// <summary>Opens the main window, as Program does, with the program's work folder in place.</summary>
