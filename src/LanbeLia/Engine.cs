@@ -23,7 +23,7 @@ internal sealed class Engine : IDisposable {
 
     private void Start() {
         // A child that is still running is reused; one that exited, or a null handle after a
-        // failed call, leads to a fresh process.
+        // failed call, leads to a fresh process; an exited one is released first.
         if (_p is { HasExited: false }) return;
         if (!File.Exists(Runtime.Python))
             throw new FileNotFoundException("The app's Python engine is missing. Reinstall LanbeLia Editor.");
@@ -41,6 +41,7 @@ internal sealed class Engine : IDisposable {
         psi.Environment["PYTHONIOENCODING"] = "utf-8";
         psi.Environment["PYTHONDONTWRITEBYTECODE"] = "1";
         psi.Environment["RALDALIX_CACHE"] = Path.Combine(Runtime.Paths.LocalDataDir, "cache");
+        _p?.Dispose();
         _p = Process.Start(psi) ?? throw new InvalidOperationException("The engine could not be started.");
         // The log opens only once per Engine and is truncated at that point, so a restart keeps
         // appending to the same file; if the file is locked, stderr is simply dropped.
@@ -68,12 +69,13 @@ internal sealed class Engine : IDisposable {
             await _p!.StandardInput.WriteLineAsync(request.ToJsonString());
             await _p.StandardInput.FlushAsync();
             var line = await _p.StandardOutput.ReadLineAsync();
-            // End of stream means the child died; clearing the handle makes the next Start spawn a
-            // new one.
-            if (line == null) { _p = null; return Fail("The engine stopped. Try again; if it keeps happening, see engine.log in " + Runtime.Paths.LocalDataDir, "crash"); }
+            // End of stream means the child died; releasing and clearing the handle makes the next
+            // Start spawn a new one.
+            if (line == null) { _p.Dispose(); _p = null; return Fail("The engine stopped. Try again; if it keeps happening, see engine.log in " + Runtime.Paths.LocalDataDir, "crash"); }
             return line;
         }
         catch (Exception e) when (e is IOException or InvalidOperationException or System.ComponentModel.Win32Exception) {
+            _p?.Dispose();
             _p = null;
             return Fail(e.Message, "crash");
         }
