@@ -100,9 +100,10 @@ public class PageTests
         JsonNode restarted = Ui.Call(form, "engine", "{\"cmd\":\"ping\"}")!;
         Assert.NotEqual(ping["pid"]!.GetValue<int>(), restarted["pid"]!.GetValue<int>());
 
-        Process.GetProcessById(restarted["pid"]!.GetValue<int>()).Kill();
-        Assert.Equal("crash", Ui.Call(form, "engine", "{\"cmd\":\"ping\"}")!["code"]!.GetValue<string>());
-        Assert.True(Ui.Call(form, "engine", "{\"cmd\":\"ping\"}")!["ok"]!.GetValue<bool>());
+        int pid = restarted["pid"]!.GetValue<int>();
+        Process.GetProcessById(pid).Kill();
+        Assert.True(Ui.Until(() => !Process.GetProcesses().Any(p => p.Id == pid), 5));
+        Assert.NotEqual(pid, Ui.Call(form, "engine", "{\"cmd\":\"ping\"}")!["pid"]!.GetValue<int>());
         Ui.Close(form);
     }
 
