@@ -24,11 +24,10 @@ public sealed class OcrEngine
     /// <summary>An engine for the language; null where tesseract lacks it.</summary>
     public static OcrEngine? TryCreateFromLanguage(Language language)
     {
-        string three = CultureInfo.GetCultureInfo(language.LanguageTag).ThreeLetterISOLanguageName;
-        string? code = Codes.Value.FirstOrDefault(c => c == three);
+        string code = CultureInfo.GetCultureInfo(language.LanguageTag).ThreeLetterISOLanguageName;
         // The Windows engines read Latin letters beside their own script, so another language's
         // engine reads with tesseract's English model as well.
-        return code == null ? null : new OcrEngine(code == "eng" ? code : code + "+eng");
+        return Codes.Value.Contains(code) ? new OcrEngine(code == "eng" ? code : code + "+eng") : null;
     }
 
     /// <summary>Reads the bitmap's words, with pixel boxes, grouped into lines.</summary>
