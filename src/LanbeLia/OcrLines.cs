@@ -38,8 +38,7 @@ internal static class OcrLines
             // without a digit stops the walk.
             while (arabic && start > 0 && flows[start - 1] == Flow.N)
             {
-                var gap = ordered[start - 1];
-                if (!gap.Text.Any(char.IsDigit)) break;
+                if (!ordered[start - 1].Text.Any(char.IsDigit)) break;
                 start--;
             }
             // The run extends past neutral words to the last target-script word before the line's
@@ -73,14 +72,14 @@ internal static class OcrLines
         // Empty joined text or a zero-size image yields null, which the caller drops.
         if (text.Trim().Length == 0 || imageW <= 0 || imageH <= 0) return null;
         double x = words.Min(w => w.X), y = words.Min(w => w.Y);
-        double r = words.Max(w => w.X + w.W), b2 = words.Max(w => w.Y + w.H);
+        double r = words.Max(w => w.X + w.W), b = words.Max(w => w.Y + w.H);
         // Coordinates become fractions of the image clamped to 0..1; a word at x 50 on a 200-wide
         // image gives 0.25.
         x = Math.Clamp(x / imageW, 0, 1);
         y = Math.Clamp(y / imageH, 0, 1);
         r = Math.Clamp(r / imageW, 0, 1);
-        b2 = Math.Clamp(b2 / imageH, 0, 1);
-        return new OcrLineBox(text, x, y, Math.Max(0, r - x), Math.Max(0, b2 - y), RtlShare(text));
+        b = Math.Clamp(b / imageH, 0, 1);
+        return new OcrLineBox(text, x, y, Math.Max(0, r - x), Math.Max(0, b - y), RtlShare(text));
     }
 
     /// <summary>Share of letters that are right-to-left script (mixed lines keep the base script's order).</summary>
