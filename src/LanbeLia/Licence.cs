@@ -71,7 +71,7 @@ internal static class Licence {
             return new JsonObject { ["status"] = 0 };
         try {
             using var req = new HttpRequestMessage(HttpMethod.Post, "https://licensing.example" + path);
-            req.Content = new StringContent(body?.ToJsonString() ?? "{}", System.Text.Encoding.UTF8, "application/json");
+            req.Content = new StringContent(body?.ToJsonString() ?? "{}", Encoding.UTF8, "application/json");
             req.Headers.UserAgent.ParseAdd("LanbeLiaEditor/" + Program.Product.Version + " (Windows; VALNOVIK)");
             using var res = await Http.SendAsync(req);
             var text = await res.Content.ReadAsStringAsync();
