@@ -1,8 +1,6 @@
-using System.ComponentModel;
 using System.Text.Json.Nodes;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Windows.UI.ViewManagement;
 using Valnovik.Common;
 
 namespace LanbeLia;
